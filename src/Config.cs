@@ -19,15 +19,15 @@ namespace City.Common.Bms
        
 
         /// <summary>
-        /// The config file sits in the folder of the running executable. For example,
+        /// The config file sits in the folder of the running program. For example,
         /// "C:\App\viewer.exe" gives "C:\App\JallaLor_Config.xml".
         /// </summary>
         public static string ConfigFilePath
         {
             get
             {
-                string sPath = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
-                return sPath.Substring(0, sPath.LastIndexOf("\\")) + "\\JallaLor_Config.xml";
+                string sPath = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
+                return sPath + "\\JallaLor_Config.xml";
             }
         }
         /// <summary>
@@ -36,8 +36,8 @@ namespace City.Common.Bms
         /// </summary>
         public static string GetTileBufferPath(TileType tileType)
         {
-            string sPath = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
-            sPath = sPath.Substring(0, sPath.LastIndexOf("\\")) + "\\GarnebexWMTSCache\\";
+            string sPath = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
+            sPath = sPath + "\\GarnebexWMTSCache\\";
             string tail = "";
             switch (tileType)
             {
@@ -68,8 +68,8 @@ namespace City.Common.Bms
         /// </summary>
         public static bool ClearTileBuffer(TileType tileType)
         {
-            string sPath = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
-            sPath = sPath.Substring(0, sPath.LastIndexOf("\\")) + "\\GarnebexWMTSCache\\";
+            string sPath = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
+            sPath = sPath + "\\GarnebexWMTSCache\\";
             if (tileType != TileType.AnyMap)
             {
                 switch (tileType)

@@ -95,7 +95,8 @@ namespace City.Common.Bms
         // Creates the level/row folders on first write for that row.
         if (!System.IO.Directory.Exists(dirPath))
               System.IO.Directory.CreateDirectory(dirPath);
-        bitmap.Save(filePath, System.Drawing.Imaging.ImageFormat.Png);
+        using (FileStream stream = new FileStream(filePath, FileMode.Create, FileAccess.Write))
+          bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
       }
       catch
       {

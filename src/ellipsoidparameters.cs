@@ -19,6 +19,13 @@ namespace City.Common.Bms
         public double e2;                    //第一偏心率平方
         public double A1, A2, A3, A4;        //子午线弧长系数
 
+        /// <summary>
+        /// Leaves every field zero, for callers that fill them themselves.
+        /// </summary>
+        public EllipsoidParameters()
+        {
+        }
+
         public EllipsoidParameters(EllipseType ellipseType)
         {
             switch (ellipseType)

@@ -1,6 +1,5 @@
 using System;
 using System.Json;
-using City.Common.Bms.Param;
 
 namespace City.Common.Bms.Param74
 {
@@ -14,13 +13,13 @@ namespace City.Common.Bms.Param74
         private static CoorTransBase coorTrans = CreateInstance();
 
         /// <summary>
-        /// Cuts the process executable path at its last backslash, so the config is read from the
-        /// executable's folder rather than the working directory.
+        /// The config is read from the folder of the running program rather than the working
+        /// directory.
         /// </summary>
         private static string GetConfigFilePath()
         {
-            string strConfigFilePath = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;   //当前进程的模块的文件名
-            return strConfigFilePath.Substring(0, strConfigFilePath.LastIndexOf("\\")) + "\\trans_params.json";
+            string strConfigFilePath = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');   //当前程序所在的文件夹
+            return strConfigFilePath + "\\trans_params.json";
         }
 
         /// <summary>

@@ -8,6 +8,8 @@ namespace City.Common.Bms.Param74
     /// </summary>
     public class FourParamCoorTrans : CoorTransBase
     {
+        private const double Pi = Math.PI;
+
         /// <summary>
         /// Only _ep80 feeds the projection, and it is set only for the two ellipse types handled
         /// below. For any other type it stays null and the first projection call throws.
