@@ -540,7 +540,9 @@ namespace City.Common.Bms
                     if (perfectMatch && _tileScale == 1 && Math.Abs(display.Resolution - 3.7795275590551185) < 0.01)
                         canvas.InterpolationMode = InterpolationMode.NearestNeighbor;
 
-                    RectangleF visibleBounds = canvas.VisibleClipBounds;
+                    // The clip region's bounds are the visible bounds; libgdiplus reports
+                    // VisibleClipBounds of a rectangular clip wrongly under the Y flip.
+                    RectangleF visibleBounds = clipRegion.GetBounds(canvas);
                     Envelope visibleRect, visibleMapRect;
                     visibleRect = new Envelope();
                     visibleMapRect = new Envelope();
@@ -603,7 +605,7 @@ namespace City.Common.Bms
                 canvas.TranslateTransform(0, -(float)(clientRect.YMax - clientRect.YMin));
                 canvas.SetClip(clipRegion, CombineMode.Intersect);
 
-                RectangleF visibleBounds = canvas.VisibleClipBounds;
+                RectangleF visibleBounds = clipRegion.GetBounds(canvas);
                 Envelope visibleRect, visibleMapRect;
                 visibleRect = new Envelope();
                 visibleMapRect = new Envelope();
