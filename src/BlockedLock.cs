@@ -4,8 +4,7 @@ namespace City.Common.Bms
 {
     /// <summary>
     /// Lets up to MaxCount callers hold the lock at once by spinning with 1 ms sleeps. The count
-    /// test and the increment are separate steps, so two threads can both pass the test and both
-    /// enter.
+    /// is tested and raised in one atomic step.
     /// </summary>
     public class BlockedLock
     {
@@ -26,10 +25,13 @@ namespace City.Common.Bms
 
         public void Lock()
         {
-            while (!(currentCount < maxCount))
+            while (true)
+            {
+                int count = currentCount;
+                if (count < maxCount && Interlocked.CompareExchange(ref currentCount, count + 1, count) == count)
+                    return;
                 Thread.Sleep(1);
-
-            Interlocked.Increment(ref currentCount);
+            }
         }
 
         /// <summary>

@@ -153,8 +153,6 @@ namespace City.Common.Bms
                 GetBoolean(doc, "/*/Rectification", "use", ref Current.Rectification);
             if (!GetString(doc, "/GoogleMapConfig/RestoreBox", null, ref Current.RestoreBox))
                 GetString(doc, "/*/RestoreBox", null, ref Current.RestoreBox);
-            // int.TryParse writes zero to its out target on failure, so an unparseable value
-            // replaces the 3000 default with 0.
             if (!GetInt32(doc, "/GoogleMapConfig/RenderTimeOut", null, ref RenderTimeOut))
                 GetInt32(doc, "/*/RenderTimeOut", null, ref RenderTimeOut);
             if (!GetBoolean(doc, "/GoogleMapConfig/Debug", "open", ref EnableDebug))
@@ -202,11 +200,11 @@ namespace City.Common.Bms
                 GetDouble(userDefNode, null, "middleline", ref Current.Projection.UserCoord.MiddleLine);
                 GetDouble(userDefNode, null, "xoffset", ref Current.Projection.UserCoord.XOffset);
                 GetDouble(userDefNode, null, "yoffset", ref Current.Projection.UserCoord.YOffset);
-                // Pairs are appended to the existing list, so calling LoadFile twice on one object
-                // duplicates them.
+                // The pairs in the file replace the ones held, so loading twice keeps one copy.
                 XmlNodeList nodes = userDefNode.SelectNodes("PointsPair/PointPair");
                 if (nodes != null)
                 {
+                    Current.Projection.UserCoord.PointPairs.Clear();
                     foreach (XmlNode ppNode in nodes)
                     {
                         PointD Pt1 = new PointD();
@@ -257,10 +255,10 @@ namespace City.Common.Bms
             if (!GetDouble(sNode, "UserDefineCoord", "xoffset", ref scheme.Projection.UserCoord.XOffset)) scheme.Projection.UserCoord.XOffset = Current.Projection.UserCoord.XOffset;
             if (!GetDouble(sNode, "UserDefineCoord", "yoffset", ref scheme.Projection.UserCoord.YOffset)) scheme.Projection.UserCoord.YOffset = Current.Projection.UserCoord.YOffset;
             {
-                // Pairs under the scheme replace the global ones. The global list is copied only
-                // when the lookup returns null.
+                // Pairs under the scheme replace the global ones. The global list is copied when
+                // the scheme has none.
                 XmlNodeList nodes = sNode.SelectNodes("UserDefineCoord/PointsPair/PointPair");
-                if (nodes != null)
+                if (nodes.Count > 0)
                 {
                     foreach (XmlNode ppNode in nodes)
                     {
@@ -538,8 +536,8 @@ namespace City.Common.Bms
         }
         /// <summary>
         /// The Get helpers return false and leave the value unchanged when the node or attribute is
-        /// missing. An empty path means the given node itself, and an empty attribute means its
-        /// inner text.
+        /// missing or does not parse. An empty path means the given node itself, and an empty
+        /// attribute means its inner text.
         /// </summary>
         private static bool GetBoolean(XmlNode root, string path, string attribute, ref bool value)
         {
@@ -547,11 +545,11 @@ namespace City.Common.Bms
             if (string.IsNullOrEmpty(path)) node = root;
             else node = root.SelectSingleNode(path);
             if (node == null) return false;
-            // On a parse failure the out target becomes false and the result is false. Callers
-            // that fall back then overwrite it, but those that do not keep the false.
-            if (string.IsNullOrEmpty(attribute)) return bool.TryParse(node.InnerText, out value);
-            if (node.Attributes[attribute] == null) return false;
-            return bool.TryParse(node.Attributes[attribute].Value, out value);
+            bool parsed;
+            if (string.IsNullOrEmpty(attribute)) { if (!bool.TryParse(node.InnerText, out parsed)) return false; }
+            else if (node.Attributes[attribute] == null || !bool.TryParse(node.Attributes[attribute].Value, out parsed)) return false;
+            value = parsed;
+            return true;
         }
         private static bool GetDouble(XmlNode root, string path, string attribute, ref double value)
         {
@@ -559,10 +557,11 @@ namespace City.Common.Bms
             if (string.IsNullOrEmpty(path)) node = root;
             else node = root.SelectSingleNode(path);
             if (node == null) return false;
-            // A failed parse sets the value to 0.
-            if (string.IsNullOrEmpty(attribute)) return double.TryParse(node.InnerText, out value);
-            if (node.Attributes[attribute] == null) return false;
-            return double.TryParse(node.Attributes[attribute].Value, out value);
+            double parsed;
+            if (string.IsNullOrEmpty(attribute)) { if (!double.TryParse(node.InnerText, out parsed)) return false; }
+            else if (node.Attributes[attribute] == null || !double.TryParse(node.Attributes[attribute].Value, out parsed)) return false;
+            value = parsed;
+            return true;
         }
         private static bool GetString(XmlNode root, string path, string attribute, ref string value)
         {
@@ -586,9 +585,11 @@ namespace City.Common.Bms
             if (string.IsNullOrEmpty(path)) node = root;
             else node = root.SelectSingleNode(path);
             if (node == null) return false;
-            if (string.IsNullOrEmpty(attribute)) return int.TryParse(node.InnerText, out value);
-            if (node.Attributes[attribute] == null) return false;
-            return int.TryParse(node.Attributes[attribute].Value, out value);
+            int parsed;
+            if (string.IsNullOrEmpty(attribute)) { if (!int.TryParse(node.InnerText, out parsed)) return false; }
+            else if (node.Attributes[attribute] == null || !int.TryParse(node.Attributes[attribute].Value, out parsed)) return false;
+            value = parsed;
+            return true;
         }
     }
 

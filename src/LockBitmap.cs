@@ -90,9 +90,9 @@ namespace City.Common.Bms
                 Step = Depth / 8;
                 Iptr = bitmapData.Scan0;
                 Stride = bitmapData.Stride;
-                // ByteLength is Width*Height*Step and ignores row padding; a 3x2 24 bpp image
-                // gives 18 even when Stride is 12.
-                ByteLength = PixelNumber * Step;
+                // ByteLength counts the padding at the end of each row: a 3x2 24 bpp image with
+                // a Stride of 12 gives 24.
+                ByteLength = Stride * Height;
                 Pixels = (byte*)Iptr.ToPointer();
             }
             catch(Exception ex)
@@ -124,9 +124,8 @@ namespace City.Common.Bms
 		{
 			Color clr = Color.Empty;
 
-			// The offset is y*Width*Step plus x*Step, not y*Stride, so rows whose Stride is wider
-			// than Width*Step map to shifted bytes.
-			int lclui = (y * Width + x) * Step;
+			// Rows are Stride bytes apart, which may be more than Width*Step.
+			int lclui = y * Stride + x * Step;
 			// Offsets outside 0..ByteLength-Step return Transparent instead of reading memory.
 			if (lclui < 0 || lclui > ByteLength - Step)
 				return Color.Transparent;
@@ -167,7 +166,7 @@ namespace City.Common.Bms
 
 		public int GetIndex(int x, int y)
 		{
-			int lclui = (y * Width + x) * Step;
+			int lclui = y * Stride + x * Step;
 			if (lclui > ByteLength - Step) throw new System.IndexOutOfRangeException();
 
 			return lclui;
@@ -178,7 +177,7 @@ namespace City.Common.Bms
 		{
 			// No bounds check here, unlike GetPixel, so callers must pass coordinates inside the
 			// image.
-			int off = (y * Width + x) * Step;
+			int off = y * Stride + x * Step;
 
 			if (Depth == 32) // For 32 bpp set Red, Green, Blue and Alpha
 			{

@@ -170,7 +170,7 @@ namespace City.Common.Bms
         }
 
         // 每个切片单独发送异步请求，请求完成时会主动发出回调消息
-        private bool RequestTile(TileRequestInfo tri)
+        private bool RequestTile(TileRequestInfo tri, int retryTimes = 0)
         {
              string urlTemplate;
             tri.TileType = _tileType;
@@ -192,7 +192,7 @@ namespace City.Common.Bms
 
             if (string.IsNullOrEmpty(url)) return false;
 
-            RequestState rs = new RequestState();
+            RequestState rs = new RequestState { RetryTimes = retryTimes };
 
             // 设置请求参数
             try
@@ -262,8 +262,7 @@ namespace City.Common.Bms
 
             if (!_stopRequested && bRemoved)
             {
-                rs.RetryTimes++;
-                RequestTile(rs.Tile);
+                RequestTile(rs.Tile, rs.RetryTimes + 1);
             }
         }
 

@@ -168,7 +168,7 @@ namespace City.Common.Bms
       // Folds the difference into [-PI/2, PI/2], so the result does not depend on which way each
       // line runs.
       if (dblAngle > 0 && dblAngle > PI / 2)
-        dblAngle = PI - dblAngle;
+        dblAngle -= PI;
       else if (dblAngle < 0 && dblAngle < -PI / 2)
         dblAngle += PI;
       return dblAngle;
@@ -183,7 +183,7 @@ namespace City.Common.Bms
     {
       // Same folding as CalcAngle, applied to a single angle.
       if (angle > 0 && angle > PI / 2)
-        angle = PI - angle;
+        angle -= PI;
       else if (angle < 0 && angle < -PI / 2)
         angle += PI;
       return angle;

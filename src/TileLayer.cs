@@ -64,7 +64,10 @@ namespace City.Common.Bms
 
 		    _drawingDisplay = pDisplay;
 			if (_drawingDisplay == null)
+			{
+				_isDrawing = false;
 				return;
+			}
 
             UserBreak.Enable(false);
             _allowMiddleDraw = false;
@@ -1112,10 +1115,12 @@ namespace City.Common.Bms
         /// </summary>
         public void ReloadConfig()
         {
-            // Without a configuration file the layer keeps no configuration object, and
-            // UpdateConfig is not called.
+            // Without a configuration file the layer falls back to defaults.
             if (!File.Exists(Config.ConfigFilePath))
+            {
+                ResetConfig();
                 return;
+            }
 
             try
             {
@@ -1241,7 +1246,7 @@ namespace City.Common.Bms
             }
             catch (Exception e)
             {
-                System.Windows.Forms.MessageBox.Show(string.Format("导入配置文件失败：{0}。\n错误信息：{1}", Config.ConfigFilePath, e.Message));
+                System.Windows.Forms.MessageBox.Show(string.Format("导入配置文件失败：{0}。\n错误信息：{1}", fileName, e.Message));
             }
             UpdateConfig();
 	    }
@@ -1254,7 +1259,7 @@ namespace City.Common.Bms
             }
             catch (Exception e)
             {
-                System.Windows.Forms.MessageBox.Show(string.Format("导出配置文件失败：{0}。\n错误信息：{1}", Config.ConfigFilePath, e.Message));
+                System.Windows.Forms.MessageBox.Show(string.Format("导出配置文件失败：{0}。\n错误信息：{1}", fileName, e.Message));
             }
 	    }
 

@@ -50,14 +50,6 @@ namespace City.Common.Bms
 
             // 已知xy计算L
             L = Math.Atan2(y, x);
-            if (L < 0)
-            {
-                L = Math.PI;
-            }
-            else if (L > Math.PI)
-            {
-                L = -Math.PI;
-            }
 
             // 假设一个B值
             double NewB = 0.0;      //上一次计算的B值
@@ -71,16 +63,6 @@ namespace City.Common.Bms
                 N = _ep.a / Math.Sqrt(1 - _ep.e2 * Math.Sin(NewB) * Math.Sin(NewB));
                 B = Math.Atan2((z + N * _ep.e2 * Math.Sin(NewB)), Math.Sqrt(x * x + y * y));
             } while (Math.Abs(B - NewB) > 0.000000001);
-
-            // 转化角度
-            if (B < 0)
-            {
-                B = Math.PI;
-            }
-            else if (B > Math.PI)
-            {
-                B = -Math.PI;
-            }
         }
     }
 }

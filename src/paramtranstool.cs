@@ -211,7 +211,7 @@ namespace City.Common.Bms
 
                 NNMatrix xMatrix = new NNMatrix(3, 3);
                 // Each angle is negated; the matrices are built as in the forward case and
-                // multiplied in the same Rz·Ry·Rx order.
+                // multiplied in the reverse order, Rx·Ry·Rz, which inverts Rz·Ry·Rx.
                 double xAngle = -sp.x_angle, yAngle = -sp.y_angle, zAngle = -sp.z_angle;
                 xMatrix.Matrix = new double[3, 3] {
                     { 1 ,0 ,0 },
@@ -234,8 +234,8 @@ namespace City.Common.Bms
                 };
 
                 NNMatrix angleMatrix = new NNMatrix(3, 3);
-                angleMatrix = zMatrix * yMatrix;
-                angleMatrix *= xMatrix;
+                angleMatrix = xMatrix * yMatrix;
+                angleMatrix *= zMatrix;
 
                 // The order is shift, rotate, scale, the reverse of the forward sequence.
                 coordOne = coordMatrix + moveMatrix;

@@ -334,11 +334,6 @@ namespace City.Common.Bms.Param74 {
         protected void xyz2BL(double x, double y, double z, out double B, out double L, EllipsoidParameters ep) {
             B = L = 0;
             L = Math.Atan2(y, x);
-            if (L < 0) {
-                L = Math.PI;
-            } else if (L > Math.PI) {
-                L = -Math.PI;
-            }
 
             double BA = 0;
 
@@ -349,12 +344,6 @@ namespace City.Common.Bms.Param74 {
                 B = Math.Atan2(z + ep.e2 * v * Math.Sin(BA), Math.Sqrt(x * x + y * y));
 
             } while (Math.Abs(B - BA) > 1E-9);
-
-            if (B < 0) {
-                B = Math.PI;
-            } else if (B > Math.PI) {
-                B = -Math.PI;
-            }
 
         }
 
