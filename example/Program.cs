@@ -87,6 +87,11 @@ namespace Example
             };
             _mapPanel.Resize += (sender, e) => DrawMap();
             Shown += (sender, e) => DrawMap();
+            FormClosed += (sender, e) =>
+            {
+                if (_display != null)
+                    _display.Dispose();
+            };
         }
 
         private void DrawMap()

@@ -16,6 +16,7 @@ namespace TileServer
 {
     public class TileHttpServer : IDisposable
     {
+        private static readonly object DrawLock = new object();
         private readonly TcpListener _listener;
         private int _requestCount;
 
@@ -122,6 +123,8 @@ namespace TileServer
         public static byte[] DrawTile(int x, int y, int z, int scale)
         {
             int size = 256 * scale;
+            // libgdiplus draws text on one thread at a time only.
+            lock (DrawLock)
             using (Bitmap bitmap = new Bitmap(size, size, PixelFormat.Format32bppArgb))
             using (Graphics graphics = Graphics.FromImage(bitmap))
             using (Font font = new Font(FontFamily.GenericSansSerif, 12 * scale))
