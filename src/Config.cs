@@ -19,7 +19,7 @@ namespace City.Common.Bms
        
 
         /// <summary>
-        /// The config file sits in the folder of the running program. For example,
+        /// The config file sits in the folder of the running executable. For example,
         /// "C:\App\viewer.exe" gives "C:\App\JallaLor_Config.xml".
         /// </summary>
         public static string ConfigFilePath

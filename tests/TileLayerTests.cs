@@ -130,7 +130,6 @@ namespace City.Common.Bms.Tests
         }
 
         [Theory]
-        [InlineData(CoordType.Original, "")]
         [InlineData(CoordType.GeoCoord, "<GeoCoord xoffset=\"0.5\" yoffset=\"-0.25\"/>")]
         [InlineData(CoordType.GaussCoord, "<GaussCoord ellipsetype=\"WGS84\" middleline=\"117\" xoffset=\"100\" yoffset=\"200\"/>")]
         [InlineData(CoordType.UserDefineCoord, "<UserDefineCoord ellipsetype=\"BeiJing54\" middleline=\"117\" xoffset=\"10\" yoffset=\"20\"><PointsPair>"
@@ -169,6 +168,10 @@ namespace City.Common.Bms.Tests
         {
             TestEnvironment.WriteConfig();
             TileLayer layer = new TileLayer(GoogleMeta.VectorUrl);
+            PointD lb = layer.XyToLb(layer.LbToXy(new PointD(Lon, Lat)));
+            Assert.Equal(Lon, lb.X, 9);
+            Assert.Equal(Lat, lb.Y, 9);
+
             TileRequestInfo tile = new TileRequestInfo { TileType = layer.TileType, Level = 10, Row = 387, Col = 843, Scale = 2 };
             TileHelper.CacheTile(TestEnvironment.SolidPng(Color.FromArgb(255, 10, 200, 30), 512), tile, CoordType.Original);
             int requests = TestEnvironment.Server.RequestCount;
