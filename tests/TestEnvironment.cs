@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -32,11 +31,6 @@ namespace City.Common.Bms.Tests
             // Under Mono each tile request's timeout wait holds a pool thread.
             ThreadPool.SetMinThreads(64, 64);
             Server = new TileHttpServer(0);
-            // Mono's first HTTP requests in a test host are slow enough to outlast a window
-            // draw's timeout; one request through the stand-in first makes them quick.
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new GoogleMeta().GenarateUrl(GoogleMeta.VectorUrl, 0, 0, 0, 1));
-            request.Proxy = new WebProxy(Server.ProxyUrl);
-            request.GetResponse().Close();
         }
 
         /// <summary>

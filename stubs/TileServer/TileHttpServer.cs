@@ -64,7 +64,7 @@ namespace TileServer
                 while (true)
                 {
                     TcpClient client = _listener.AcceptTcpClient();
-                    ThreadPool.QueueUserWorkItem(state => Serve(client));
+                    new Thread(() => Serve(client)) { IsBackground = true }.Start();
                 }
             }
             catch (SocketException)
