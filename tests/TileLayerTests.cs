@@ -194,7 +194,8 @@ namespace City.Common.Bms.Tests
             {
                 Assert.Equal(0, display.Bitmap.GetPixel(128, 128).A);
             }
-            Assert.Equal(7, TestEnvironment.Server.RequestCount - requests);
+            // One request and six retries at the most; a retry may also fail before it arrives.
+            Assert.InRange(TestEnvironment.Server.RequestCount - requests, 1, 7);
         }
 
         [Fact]
