@@ -24,12 +24,14 @@ namespace City.Common.Bms
         /// </summary>
         private const int EdgePoints = 8;
 
-        private readonly TileMeta _tileMeta;
         private readonly CoordTrans _coordTrans;
 
+        /// <summary>
+        /// The coordinate transform reaches the tile service's coordinates itself, so tileMeta is
+        /// not kept.
+        /// </summary>
         public TileProject(TileMeta tileMeta, CoordTrans coordTrans)
         {
-            _tileMeta = tileMeta;
             _coordTrans = coordTrans;
         }
 

@@ -6,12 +6,12 @@ namespace System.Json
 {
 	/// <summary>
 	/// Json值：对象、数组、文本、数字、布尔或空。Parse reads JSON text; the string indexer reads
-	/// an object's property, and the explicit casts read a number.
+	/// an object's property, and the explicit casts read a number. The items of an array are read
+	/// past and not kept.
 	/// </summary>
 	public class JsonObject
 	{
 		private readonly Dictionary<string, JsonObject> _properties = new Dictionary<string, JsonObject>();
-		private readonly List<JsonObject> _items = new List<JsonObject>();
 		private readonly object _value;
 
 		public JsonType JsonType { get; private set; }
@@ -87,7 +87,7 @@ namespace System.Json
 				if (Take(text, ref index, "]")) return json;
 				do
 				{
-					json._items.Add(ParseValue(text, ref index));
+					ParseValue(text, ref index);
 					SkipSpace(text, ref index);
 				} while (Take(text, ref index, ","));
 				Expect(text, ref index, "]");
