@@ -115,7 +115,7 @@ namespace City.Common.Bms.Tests
                 if (pixel == TileHttpServer.TileColor(col, row, level))
                     return;
             }
-            Assert.True(false, "The pixel " + pixel + " at " + x + ", " + y + " is from no served tile at that place");
+            Assert.Fail("The pixel " + pixel + " at " + x + ", " + y + " is from no served tile at that place");
         }
 
         public static byte[] SolidPng(Color color, int size)
