@@ -93,14 +93,16 @@ namespace GISRENDERLib
 
         public readonly Bitmap Bitmap;
         public readonly Dictionary<string, object> Properties = new Dictionary<string, object>();
-        public double Resolution { get; set; }
+        /// <summary>
+        /// Pixels per millimetre at 96 DPI.
+        /// </summary>
+        public double Resolution { get { return 96 / 25.4; } }
         public event EventHandler MiddleDrawn;
 
         public BitmapDisplay(DeviceType deviceType, int width, int height, bool withDC = true)
         {
             _deviceType = deviceType;
             Bitmap = new Bitmap(width, height);
-            Resolution = 96 / 25.4;
             Envelope device = new Envelope { XMax = width, YMax = height };
             _transformation.SetDeviceRect(ref device);
             if (withDC)
