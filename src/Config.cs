@@ -484,6 +484,15 @@ namespace City.Common.Bms
                 if (restoreNode == null)
                     restoreNode = sNode.AppendChild(doc.CreateElement("RestoreBox"));
                 restoreNode.InnerText = Current.RestoreBox;
+
+                XmlNode proxyNode = sNode.SelectSingleNode("ProxyURL");
+                if (proxyNode == null)
+                    proxyNode = sNode.AppendChild(doc.CreateElement("ProxyURL"));
+                proxyNode.InnerText = Current.ProxyUrl;
+                XmlElement rectNode = (XmlElement)sNode.SelectSingleNode("Rectification");
+                if (rectNode == null)
+                    rectNode = (XmlElement)sNode.AppendChild(doc.CreateElement("Rectification"));
+                rectNode.SetAttribute("use", Current.Rectification.ToString());
                 
                 XmlElement customNode = (XmlElement)sNode.SelectSingleNode("CustomUrl");
                 if (customNode == null)

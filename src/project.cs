@@ -67,7 +67,7 @@ namespace City.Common.Bms
             // f2 is the first eccentricity squared, recomputed from f rather than read from
             // _ep.e2.
             f2 = 2 * f - f * f;
-            e2 = f2 * (1 - f2);
+            e2 = f2 / (1 - f2);
             n = a / System.Math.Sqrt(1 - f2 * System.Math.Sin(dlat) * System.Math.Sin(dlat));
 
             c1 = System.Math.Tan(dlat);
@@ -122,7 +122,7 @@ namespace City.Common.Bms
             // The result includes l0, so it is an absolute longitude in radians.
             dlon2 = l0 + (c4 - (1 + 2 * c2 + c1) * c4 * c4 * c4 / 6 + (5 - 2 * c1 + 28 * c2 - 3 * c1 * c1 + 8 * e2 + 24 * c2 * c2) * c4 * c4 * c4 * c4 * c4 / 120) / System.Math.Cos(n1);
 
-            dlat2 = n1 - n * System.Math.Tan(n1) / c3 * (c4 * c4 / 2 - (5 + 3 * c2 + 10 * c1 - 4 * c1 * c1 - 9 * e2) * c4 * c4 * c4 * c4 / 24 + (61 + 90 * c2 + 298 * c1 + 45 * c2 * c2 - 256 * e2 - 3 * c1 * c1) * c4 * c4 * c4 * c4 * c4 * c4 / 720);
+            dlat2 = n1 - n * System.Math.Tan(n1) / c3 * (c4 * c4 / 2 - (5 + 3 * c2 + 10 * c1 - 4 * c1 * c1 - 9 * e2) * c4 * c4 * c4 * c4 / 24 + (61 + 90 * c2 + 298 * c1 + 45 * c2 * c2 - 252 * e2 - 3 * c1 * c1) * c4 * c4 * c4 * c4 * c4 * c4 / 720);
 
             resa = dlon2;
             resb = dlat2;

@@ -37,8 +37,13 @@ namespace City.Common.Bms.Tests
             Assert.Equal(CoordType.GeoCoord, layer.CoordType);
 
             layer.Config.Current.Projection.GeoCoord.XOffset = 0.75;
+            layer.Config.Current.ProxyUrl = "http://127.0.0.1:1/";
+            layer.Config.Current.Rectification = true;
             layer.SaveConfig();
-            Assert.Equal(0.75, Config.Load(Config.ConfigFilePath, "s1").Current.Projection.GeoCoord.XOffset);
+            Config saved = Config.Load(Config.ConfigFilePath, "s1");
+            Assert.Equal(0.75, saved.Current.Projection.GeoCoord.XOffset);
+            Assert.Equal("http://127.0.0.1:1/", saved.Current.ProxyUrl);
+            Assert.True(saved.Current.Rectification);
             layer.ConfigScheme = null;
             layer.ReloadConfig();
             Assert.Equal(CoordType.GaussCoord, layer.CoordType);

@@ -14,6 +14,9 @@ namespace City.Common.Bms.Tests
             project.ToGauss(40, 117, out x, out y);
             Assert.Equal(4429529.03, x, 1);
             Assert.Equal(500000, y, 6);
+            // Three degrees east of the meridian, as the Kruger series gives it (scale 1).
+            project.ToGauss(40, 120, out x, out y);
+            Assert.Equal(756202.129, y, 3);
 
             project.ToGauss(39.9, 116.4, out x, out y);
             project.FromGauss(x, y, out b, out l);

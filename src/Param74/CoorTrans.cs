@@ -31,7 +31,7 @@ namespace City.Common.Bms.Param74
             string jsonConfig = string.Empty;
             try
             {
-                using (System.IO.FileStream fs = new System.IO.FileStream(GetConfigFilePath(), System.IO.FileMode.Open))
+                using (System.IO.FileStream fs = new System.IO.FileStream(GetConfigFilePath(), System.IO.FileMode.Open, System.IO.FileAccess.Read))
                 {
                     using (System.IO.StreamReader sr = new System.IO.StreamReader(fs))
                     {

@@ -122,7 +122,7 @@ namespace City.Common.Bms.Param74
                 + N * tan * (5 - pow_tan + 9 * tt + 4 * ttt) * delta_4 / 24
                 + N * tan * (61 - 58 * pow_tan + pow_tan4 + 270 * tt - 330 * tt * pow_tan) * delta_6 / 720;
             y = N * delta_l + N * (1 - pow_tan + tt) * delta_lll / 6
-                + N * (5 - 18 * pow_tan + 14 * tt - 58 * tt * pow_tan) * delta_5 / 120
+                + N * (5 - 18 * pow_tan + pow_tan4 + 14 * tt - 58 * tt * pow_tan) * delta_5 / 120
                 + 500000;
         }
 

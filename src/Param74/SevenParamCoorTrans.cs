@@ -172,7 +172,7 @@ namespace City.Common.Bms.Param74 {
                 + v * p * (61 - 58 * p2 + p4 + 270 * t2 - 330 * t2 * p2) * l6 / 720;
             // The 500000 m false easting keeps y positive west of the central meridian;
             // GaussProjectReverse subtracts it first.
-            y = v * l + v * (1 - p2 + t2) * l3 / 6 + v * (5 - 18 * p2 + 14 * t2 - 58 * t2 * p2) * l5 / 120 + 500000.0;
+            y = v * l + v * (1 - p2 + t2) * l3 / 6 + v * (5 - 18 * p2 + p4 + 14 * t2 - 58 * t2 * p2) * l5 / 120 + 500000.0;
 
         }
 
