@@ -93,10 +93,12 @@ namespace City.Common.Bms
         /// </summary>
         ~PointBitmap()
         {
-            // Unlocks from the finalizer if the caller never disposed.
+            // Unlocks from the finalizer if the caller never disposed. There may be nothing left
+            // to unlock (the constructor threw, or the source bitmap is already disposed), and an
+            // exception on the finalizer thread would end the process, so a failure is ignored.
             if (!isDisposed)
 			{
-				Dispose();
+				try { Dispose(); } catch { }
 			}
         }
 

@@ -165,7 +165,7 @@ namespace City.Common.Bms
                     continue;
                 }
 
-                RequestTile(tri);
+                if (!RequestTile(tri)) DoFail(new RequestState { Tile = tri });
             }
         }
 
@@ -201,8 +201,8 @@ namespace City.Common.Bms
             }
             catch (Exception ex)
             {
-                // An invalid URL shows a message box from a worker thread and the tile is given up
-                // without raising TileFailedEvent.
+                // An invalid URL shows a message box from a worker thread; the caller then fails
+                // the tile, as for every false return.
                 MessageBox.Show("URL 格式有误：" + url + Environment.NewLine + ex.Message);
                 return false;
             }
@@ -226,6 +226,10 @@ namespace City.Common.Bms
             }
             catch
             {
+                lock (_rss)
+                {
+                    _rss.Remove(rs);
+                }
                 return false;
             }
         }
@@ -262,7 +266,7 @@ namespace City.Common.Bms
 
             if (!_stopRequested && bRemoved)
             {
-                RequestTile(rs.Tile, rs.RetryTimes + 1);
+                if (!RequestTile(rs.Tile, rs.RetryTimes + 1)) DoFail(rs);
             }
         }
 
@@ -307,12 +311,12 @@ namespace City.Common.Bms
                 }
                 catch (WebException e)
                 {
-                    // A cancel, including the timeout abort, always retries with no limit; other
-                    // web errors fail after more than 5 retries.
+                    // A cancel, including the timeout abort, and other web errors fail after more
+                    // than 5 retries.
                     switch (e.Status)
                     {
                         case WebExceptionStatus.RequestCanceled:
-                            DoRetry(rs);
+                            if (rs.RetryTimes > 5) DoFail(rs); else DoRetry(rs);
                             break;
                         default:
                             if (rs.RetryTimes > 5) DoFail(rs); else DoRetry(rs);

@@ -69,11 +69,9 @@ namespace City.Common.Bms
       if (!System.IO.File.Exists(path)) return null;
       try
       {
-        using (System.IO.FileStream stream
-                  = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read))
-        {
-          return Image.FromStream(stream);
-        }
+        // The image reads from its stream for as long as it lives, so the file is read into a
+        // stream that stays open with it.
+        return Image.FromStream(new MemoryStream(File.ReadAllBytes(path)));
       }
       catch
       {

@@ -74,8 +74,8 @@ namespace City.Common.Bms
 		    try
 				{
                     // When the display carries the CIV_TILE_DRAWING property, it is treated as
-                    // bitmap output at scale 1, with projection serialized and cache writes off,
-                    // whatever its DC type says.
+                    // bitmap output at scale 1 for this draw, with projection serialized and cache
+                    // writes off, whatever its DC type says.
                     object obj = ((IDisplayProperty)_drawingDisplay).get_PropertyValue("CIV_TILE_DRAWING");
                     if (obj != null)
                     {
@@ -131,6 +131,7 @@ namespace City.Common.Bms
                     // Clearing the display here also means the callers of UpdateLastResponseTime
                     // and IsTimedOut, which lock on it, must only run while a draw is in progress.
                     _drawingDisplay = null;
+                    _tileScale = _config.HighResolution;
 					_isDrawing = false;
 				}
 		}
@@ -506,6 +507,7 @@ namespace City.Common.Bms
                         canvas.InterpolationMode = InterpolationMode.NearestNeighbor;
 
                     canceled = !DrawRect(canvas, pDisplay.DisplayTransformation, display.Resolution, level, new Envelope[] { invalidateMapRect, invalidateMapRect2 });
+                    clipRegion.Dispose();
                 }
             }
             else
@@ -557,6 +559,7 @@ namespace City.Common.Bms
                     pDisplay.DisplayTransformation.DpToLp((int)Math.Round(visibleRect.XMax), (int)Math.Round(visibleRect.YMax), ref visibleMapRect.XMax, ref visibleMapRect.YMax);
 
                     canceled = !DrawRect(canvas, pDisplay.DisplayTransformation, display.Resolution, level, visibleMapRect);
+                    clipRegion.Dispose();
                 }
             }
         }
@@ -793,19 +796,25 @@ namespace City.Common.Bms
 
                                     // Each strip goes through a uniquely named TIFF in the temp
                                     // folder, because the display takes images by file path. The
-                                    // file is deleted after it is passed on.
+                                    // file is deleted after it is passed on, or when that fails.
                                     string tempFile = System.IO.Path.GetTempPath();
                                     tempFile = System.IO.Path.Combine(tempFile, Guid.NewGuid() + ".tif");
-                                    bitmap.Save(tempFile, ImageFormat.Tiff);
-                                    pDisplay.DispImageFile(tempFile, rasterWidth, rasterHeight, deviceRect.XMin, deviceRect.YMin, (short)0);
-                                    File.Delete(tempFile);
+                                    try
+                                    {
+                                        bitmap.Save(tempFile, ImageFormat.Tiff);
+                                        pDisplay.DispImageFile(tempFile, rasterWidth, rasterHeight, deviceRect.XMin, deviceRect.YMin, (short)0);
+                                    }
+                                    finally
+                                    {
+                                        File.Delete(tempFile);
+                                    }
                                 }
                             }
                         }
                     }
                     catch
                     {
-                        continue;
+                        throw;
                     }
                     return;
                 }
@@ -1183,11 +1192,13 @@ namespace City.Common.Bms
                     break;
                 case CoordType.UserDefineCoord:
                     // A user-defined system needs at least two point pairs. With fewer, the layer
-                    // falls back to Original coordinates and leaves the previous transform in
-                    // place.
+                    // falls back to Original coordinates, without offsets, and leaves the previous
+                    // transform in place.
                     if (_config.Current.Projection.UserCoord.PointPairs.Count < 2)
                     {
                         _coordType = CoordType.Original;
+                        _xOffset = 0;
+                        _yOffset = 0;
                     }
                     else
                     {
@@ -1216,7 +1227,7 @@ namespace City.Common.Bms
             // 因此必须再上面代码执行后调用。
             CalcBound(_config.Current.RestoreBox);
             // Configured render timeout and high-resolution factor replace the defaults. Draw
-            // resets the factor to 1 only for bitmap-style output.
+            // uses a factor of 1 only while it draws for CIV_TILE_DRAWING.
             _renderTimeOut = _config.RenderTimeOut;
             _tileScale = _config.HighResolution;
 	    }
@@ -1519,18 +1530,10 @@ namespace City.Common.Bms
                 case TileStoreType.BitmapStore:
                     return tile.TileImage;
                 case TileStoreType.MemoryStore:
-                    // The stream is disposed right after Image.FromStream. GDI+ may need the
-                    // stream for the image's lifetime, so callers use the result only for drawing
-                    // or resampling immediately.
-                    using (MemoryStream ms = new MemoryStream(tile.TileBytes))
-                    {
-                        return Image.FromStream(ms);
-                    }
+                    // GDI+ needs the stream for the image's lifetime, so it is left open.
+                    return Image.FromStream(new MemoryStream(tile.TileBytes));
                 case TileStoreType.FileStore:
-                    using (FileStream fs = new FileStream(tile.TilePath, FileMode.Open, FileAccess.Read))
-                    {
-                        return Image.FromStream(fs);
-                    }
+                    return Image.FromStream(new MemoryStream(File.ReadAllBytes(tile.TilePath)));
                 default:
                     return null;
             }

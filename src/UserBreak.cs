@@ -17,15 +17,15 @@ namespace City.Common.Bms
 
         /// <summary>
         /// The Sequential layout and field order mirror the native message record that PeekMessage
-        /// fills in.
+        /// fills in; wParam and lParam are pointer-sized, as in a 64-bit process.
         /// </summary>
         [StructLayout(LayoutKind.Sequential)]
         public struct MSG
         {
             public IntPtr hwnd;
             public uint message;
-            public uint wParam;
-            public int lParam;
+            public UIntPtr wParam;
+            public IntPtr lParam;
             public uint time;
             public POINT pt;
         }
@@ -70,8 +70,9 @@ namespace City.Common.Bms
             while (true)
             {
                 // The flags do not include PM_REMOVE, so a matched message stays queued and the
-                // form still receives it. IntPtr.Zero looks at every window of the calling thread
-                // only.
+                // form still receives it; only a key that does not stop the drawing is removed, so
+                // that the key behind it is looked at next. IntPtr.Zero looks at every window of
+                // the calling thread only.
                 if (PeekMessage(out msg, IntPtr.Zero, 519, 519, PeekMessageFlags.PM_NOYIELD))
                     return true;
 
@@ -87,11 +88,12 @@ namespace City.Common.Bms
                 if (PeekMessage(out msg, IntPtr.Zero, 0x0100, 0x0100, PeekMessageFlags.PM_NOYIELD))
                 {
                     // Only key code 3 or Escape stops the drawing; other keys do not.
-                    if (msg.wParam == 3 || msg.wParam == (int)System.Windows.Forms.Keys.Escape)
+                    if ((uint)msg.wParam == 3 || (uint)msg.wParam == (int)System.Windows.Forms.Keys.Escape)
                     {
                         return true;
                     }
 
+                    PeekMessage(out msg, IntPtr.Zero, 0x0100, 0x0100, PeekMessageFlags.PM_REMOVE);
                     continue;
                 }
 

@@ -66,13 +66,14 @@ namespace City.Common.Bms.Tests
 
         /// <summary>
         /// Draws on a thread of its own, as the renderer does, not on a pool thread of the test
-        /// runner: under Mono the tile requests wait on the pool.
+        /// runner: under Mono the tile requests wait on the pool. A draw that does not end within
+        /// a minute fails the test.
         /// </summary>
         public static void Draw(TileLayer layer, BitmapDisplay display)
         {
-            Thread thread = new Thread(() => layer.Draw(display));
+            Thread thread = new Thread(() => layer.Draw(display)) { IsBackground = true };
             thread.Start();
-            thread.Join();
+            Assert.True(thread.Join(TimeSpan.FromMinutes(1)), "The draw did not end");
         }
 
         /// <summary>

@@ -1,8 +1,14 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Windows.Forms;
 using GISRENDERLib;
 using TileServer;
 using Xunit;
@@ -12,6 +18,13 @@ namespace City.Common.Bms.Tests
     public class TileLayerTests
     {
         private const double Lon = 116.4, Lat = 39.9;
+        private const uint WM_KEYDOWN = 0x0100;
+
+        [DllImport("User32.dll")]
+        private static extern bool PostMessage(IntPtr hWnd, uint message, UIntPtr wParam, IntPtr lParam);
+
+        [DllImport("User32.dll")]
+        private static extern bool PeekMessage(byte[] msg, IntPtr hWnd, uint msgFilterMin, uint msgFilterMax, int flags);
 
         [Fact]
         public void OpensGoogleAndBaiduLayersFromTheirUrls()
@@ -72,6 +85,27 @@ namespace City.Common.Bms.Tests
         }
 
         [Fact]
+        public void EscapeBehindAnotherKeyStopsTheWindowDraw()
+        {
+            TestEnvironment.WriteConfig();
+            TileLayer layer = new TileLayer(GoogleMeta.VectorUrl);
+            PostMessage(IntPtr.Zero, WM_KEYDOWN, (UIntPtr)(uint)Keys.A, IntPtr.Zero);
+            PostMessage(IntPtr.Zero, WM_KEYDOWN, (UIntPtr)(uint)Keys.Escape, IntPtr.Zero);
+            try
+            {
+                TestEnvironment.Draw(layer, DeviceType.WINDOW, TestEnvironment.Around(layer, Lon, Lat)).Dispose();
+                Assert.True(layer.LastDrawCanceled);
+            }
+            finally
+            {
+                // Empties the queue: the key that stops the drawing stays queued.
+                while (PeekMessage(new byte[64], IntPtr.Zero, 0, 0, 1))
+                {
+                }
+            }
+        }
+
+        [Fact]
         public void DrawsOntoPrinterAndBitmapDCs()
         {
             TestEnvironment.WriteConfig();
@@ -102,6 +136,33 @@ namespace City.Common.Bms.Tests
                     TestEnvironment.AssertShowsServedTile(display, layer, 200, 150);
                     TestEnvironment.AssertShowsServedTile(display, layer, 20, 280);
                 }
+            }
+        }
+
+        [Fact]
+        public void RasterDrawEndsWhenTheDisplayRefusesAStrip()
+        {
+            TestEnvironment.WriteConfig();
+            TileLayer layer = new TileLayer(BaiduMeta.VectorUrl);
+            using (RefusingDisplay display = new RefusingDisplay())
+            {
+                display.ZoomTo(TestEnvironment.Around(layer, Lon, Lat));
+                TestEnvironment.Draw(layer, display);
+            }
+        }
+
+        /// <summary>
+        /// A raster-file display whose renderer cannot take the image files.
+        /// </summary>
+        private class RefusingDisplay : BitmapDisplay, IDisplay
+        {
+            public RefusingDisplay() : base(DeviceType.IMAGE, 400, 300, false)
+            {
+            }
+
+            void IDisplay.DispImageFile(string file, int width, int height, double x, double y, short flag)
+            {
+                throw new IOException("The display cannot take " + file);
             }
         }
 
@@ -196,6 +257,37 @@ namespace City.Common.Bms.Tests
             }
             // One request and six retries at the most; a retry may also fail before it arrives.
             Assert.InRange(TestEnvironment.Server.RequestCount - requests, 1, 7);
+        }
+
+        [Fact]
+        public void UnansweredTileFailsAfterItsRetries()
+        {
+            // A proxy that takes connections and never answers: each request is aborted after 5 s.
+            TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            ConcurrentBag<TcpClient> connections = new ConcurrentBag<TcpClient>();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                        connections.Add(silent.AcceptTcpClient());
+                }
+                catch (SocketException)
+                {
+                }
+            }) { IsBackground = true }.Start();
+            File.WriteAllText(Config.ConfigFilePath, "<GoogleMapConfig><ProxyURL>http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port
+                + "/</ProxyURL><RenderTimeOut>50000</RenderTimeOut></GoogleMapConfig>");
+            Config.ClearTileBuffer(TileType.AnyMap);
+            TileLayer layer = new TileLayer(GoogleMeta.VectorUrl);
+
+            TestEnvironment.Draw(layer, DeviceType.WINDOW, TestEnvironment.InsideTile(layer.TileMeta, 10, 387, 843), 256, 256).Dispose();
+            silent.Stop();
+            foreach (TcpClient connection in connections)
+                connection.Close();
+            // One request and six retries, then the tile fails, before the 50 s render timeout.
+            Assert.InRange(connections.Count, 1, 7);
         }
 
         [Fact]

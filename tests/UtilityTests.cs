@@ -1,5 +1,7 @@
+using System;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -62,6 +64,13 @@ namespace City.Common.Bms.Tests
                 pixels.SetPixel(0, 1, Color.FromArgb(0, 0, 77));
                 Assert.Equal(Color.FromArgb(77, 77, 77), pixels.GetPixel(0, 1));
             }
+
+            // A wrapper left to the finalizer after its bitmap was disposed: no exception may
+            // escape the finalizer, as that ends the process.
+            Bitmap disposed = new Bitmap(2, 2, PixelFormat.Format24bppRgb);
+            PointBitmap left = new PointBitmap(disposed);
+            disposed.Dispose();
+            typeof(PointBitmap).GetMethod("Finalize", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(left, null);
         }
 
         [Fact]
